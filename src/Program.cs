@@ -17,9 +17,9 @@ namespace WIC
 		{
 			string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-			// OpenOrCreate does not truncate, so new writes overwrite the old log from its start.
+			// Append keeps the old log and adds new lines at its end.
 			// AutoFlush makes sure each Trace line reaches disk.
-			Trace.Listeners.Add(new TextWriterTraceListener(new FileStream(path + Path.DirectorySeparatorChar + "error.log",FileMode.OpenOrCreate,FileAccess.Write)));
+			Trace.Listeners.Add(new TextWriterTraceListener(new FileStream(path + Path.DirectorySeparatorChar + "error.log",FileMode.Append,FileAccess.Write)));
 			Trace.AutoFlush = true;
 
             ServiceBase[] ServicesToRun;

@@ -1,0 +1,1 @@
+CREATE TABLE mCallDetail(callExtension TEXT, callNumber TEXT);
