@@ -8,7 +8,7 @@ port=$(sed -n 's/.*key="PortName" value="\([^"]*\)".*/\1/p' "$here/../src/App.co
 [ "$here/modemlines.so" -nt "$here/modemlines.c" ] || gcc -shared -fPIC -o "$here/modemlines.so" "$here/modemlines.c" -ldl || exit 1
 if [ ! -e "$port" ]; then
 	socat pty,raw,echo=0,link="$port" pty,raw,echo=0,link="$port.line" &
-	trap "kill $!" EXIT
+	trap "kill $!; wait $!" EXIT
 	while [ ! -e "$port" ] || [ ! -e "$port.line" ]; do sleep 0.1; done
 fi
 LD_PRELOAD="$here/modemlines.so${LD_PRELOAD:+:$LD_PRELOAD}" "$@"
