@@ -24,6 +24,7 @@ namespace WIC
 	{
 		private const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 		private static readonly string dir = Path.GetDirectoryName(typeof(WIC).Assembly.Location);
+		private static readonly string database = "Data Source=" + Path.Combine(dir,"WIC.db");
 		private static readonly object configSystem = typeof(ConfigurationManager).GetField("configSystem",Hidden).GetValue(null);
 		private static readonly FieldInfo config = configSystem.GetType().GetField("cfg",Hidden);
 		private readonly UdpClient listener = new UdpClient(new IPEndPoint(IPAddress.Loopback,0));
@@ -62,7 +63,7 @@ namespace WIC
 
 		private static void CreateDatabase()
 		{
-			using(SQLiteConnection connection = new SQLiteConnection("Data Source=" + Path.Combine(dir,"WIC.db")))
+			using(SQLiteConnection connection = new SQLiteConnection(database))
 			{
 				connection.Open();
 				new SQLiteCommand(File.ReadAllText(Path.Combine(dir,"WIC.sql")),connection).ExecuteNonQuery();
@@ -104,7 +105,7 @@ namespace WIC
 			Invoke(new WIC(),"ParseData","noise*101 5551234567\rjunk*102 5559876543\r");
 
 			Assert.Equal(new[] { "Extension : 101, Calling No : 5551234567", "Extension : 102, Calling No : 5559876543" },Activity());
-			using(SQLiteConnection connection = new SQLiteConnection("Data Source=" + Path.Combine(dir,"WIC.db")))
+			using(SQLiteConnection connection = new SQLiteConnection(database))
 			{
 				connection.Open();
 				SQLiteDataReader reader = new SQLiteCommand("SELECT callExtension,callNumber FROM mCallDetail",connection).ExecuteReader();
