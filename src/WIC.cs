@@ -57,10 +57,10 @@ namespace WIC
 			int lastEOSIndex    = dataReceived.LastIndexOf(EOS);
 			if (lastEOSIndex >= 0)
 			{
-				string strCompleteMessage = dataReceived.Substring(0,lastEOSIndex + 1);
+				string strCompleteMessage = dataReceived.Substring(0,lastEOSIndex + EOS.Length);
 				// The tail after the last EOS is kept. For example, with EOS "\r" and a read of
 				// "A\rB", "A\r" is parsed and "B" is carried over.
-				dataReceived = dataReceived.Remove(0,lastEOSIndex + 1);
+				dataReceived = dataReceived.Remove(0,lastEOSIndex + EOS.Length);
 				sbBufferData.Append(strCompleteMessage);
 				Thread dataProcessThread = new Thread(new ParameterizedThreadStart(ParseData));
 				// ToString passes a snapshot, so clearing the buffer on the next line cannot
@@ -328,20 +328,28 @@ namespace WIC
 						paramExtension.Value = strExtension;
 						paramCallNumber.Value = strCallerNo;
 						connection.Open();
-						// If the insert throws, the broadcast below is skipped for this call, but
-						// the entry in Activity.log has already been written.
+						// Storage is optional: if the insert throws, the call is still broadcast
+						// below, and the entry in Activity.log has already been written.
 						using(SQLiteTransaction trans = connection.BeginTransaction())
 						{
 							int nRecordsInserted = command.ExecuteNonQuery();
 							trans.Commit();
 						}
 						connection.Close();
-						CallInfoBroadcaster.Broadcast(StartOfCallMessage + strExtension + CallMessageSeperator + strCallerNo + EndOfCallMessage);
 					}
 				}
 				catch(Exception ex)
 				{
 					Trace.WriteLine("Exception while inserting call data : " + ex.Message);
+				}
+
+				try
+				{
+					CallInfoBroadcaster.Broadcast(StartOfCallMessage + strExtension + CallMessageSeperator + strCallerNo + EndOfCallMessage);
+				}
+				catch(Exception ex)
+				{
+					Trace.WriteLine("Exception while broadcasting call data : " + ex.Message);
 				}
 			}
 		}

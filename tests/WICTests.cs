@@ -133,14 +133,13 @@ namespace WIC
 		}
 
 		[Fact]
-		public void FailedInsert_KeepsTheActivityLineAndSendsNoBroadcast()
+		public void FailedInsert_KeepsTheActivityLineAndTheBroadcast()
 		{
 			Invoke(new WIC(),"ParseData","*101 5551234567\r");
 
 			Assert.Equal(new[] { "Extension : 101, Calling No : 5551234567" },Activity());
 			Assert.Contains("Exception while inserting call data : ",trace.ToString());
-			listener.Client.ReceiveTimeout = 500;
-			Assert.Throws<SocketException>(() => Received());
+			Assert.Equal("[101|5551234567]",Received());
 		}
 
 		[Fact]
@@ -153,9 +152,12 @@ namespace WIC
 			Assert.False(Port(service).IsOpen);
 		}
 
-		[Fact]
-		public void SerialData_SplitAcrossReads_IsParsedOnceComplete()
+		[Theory]
+		[InlineData("\r")]
+		[InlineData("\r\n")]
+		public void SerialData_SplitAcrossReads_IsParsedOnceComplete(string eos)
 		{
+			Set("EndOfString",eos);
 			CreateDatabase();
 			WIC service = new WIC();
 			service.MyStart();
@@ -171,9 +173,9 @@ namespace WIC
 					Invoke(Port(service),"OnDataReceived",Activator.CreateInstance(typeof(SerialDataReceivedEventArgs),Hidden,null,new object[] { SerialData.Chars },null));
 				};
 				read("junk*101 55512");
-				read("34567\r*102 555");
+				read("34567" + eos + "*102 555");
 				Assert.Equal("[101|5551234567]",Received());
-				read("9876543\r");
+				read("9876543" + eos);
 				Assert.Equal("[102|5559876543]",Received());
 			}
 			service.MyStop();
