@@ -160,17 +160,18 @@ namespace WIC
 			Set("EndOfString",eos);
 			CreateDatabase();
 			WIC service = new WIC();
+			SerialPort port = Port(service);
 			service.MyStart();
-			using(FileStream line = new FileStream(Port(service).PortName + ".line",FileMode.Open,FileAccess.Write))
+			using(FileStream line = new FileStream(port.PortName + ".line",FileMode.Open,FileAccess.Write))
 			{
 				Action<string> read = part =>
 				{
 					line.Write(Encoding.ASCII.GetBytes(part),0,part.Length);
 					line.Flush();
-					while (Port(service).BytesToRead < part.Length)
+					while (port.BytesToRead < part.Length)
 						Thread.Sleep(10);
 					// Mono never raises DataReceived itself; this is the call its driver would make.
-					Invoke(Port(service),"OnDataReceived",Activator.CreateInstance(typeof(SerialDataReceivedEventArgs),Hidden,null,new object[] { SerialData.Chars },null));
+					Invoke(port,"OnDataReceived",Activator.CreateInstance(typeof(SerialDataReceivedEventArgs),Hidden,null,new object[] { SerialData.Chars },null));
 				};
 				read("junk*101 55512");
 				read("34567" + eos + "*102 555");
