@@ -332,7 +332,7 @@ namespace WIC
 						// below, and the entry in Activity.log has already been written.
 						using(SQLiteTransaction trans = connection.BeginTransaction())
 						{
-							int nRecordsInserted = command.ExecuteNonQuery();
+							command.ExecuteNonQuery();
 							trans.Commit();
 						}
 						connection.Close();
