@@ -416,7 +416,7 @@ namespace WIC
 				serPortCallerID.StopBits  = (StopBits)Enum.Parse(typeof(StopBits),ConfigurationManager.AppSettings["StopBits"]);
 				// ASCII decoding turns any byte above 127 into '?', which a "." in the pattern
 				// still matches.
-				serPortCallerID.Encoding  = UTF8Encoding.ASCII;
+				serPortCallerID.Encoding  = Encoding.ASCII;
 			}
 			catch(Exception ex)
 			{
