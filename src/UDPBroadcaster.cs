@@ -39,7 +39,7 @@ namespace WIC
 			
 			ipBroadcast = BroadcastAddress;
 			// Port 0 passes this check, but sending to it is unlikely to reach any listener.
-			if ((BroadcastSendPort < 0) || (BroadcastSendPort > 65535))
+			if ((BroadcastSendPort < 0) || (BroadcastSendPort > ushort.MaxValue))
 			{
 				throw new UDPBroadcastException("Invalid argument for port no to send broadcast." + Environment.NewLine +
 												"Valid argument range is " + (0).ToString() + "-" + (ushort.MaxValue).ToString());
@@ -58,7 +58,7 @@ namespace WIC
 			{
 				throw new UDPBroadcastException(ex.Message);
 			}
-			if ((BroadcastSendPort < 0 ) || (BroadcastSendPort > 65535))
+			if ((BroadcastSendPort < 0 ) || (BroadcastSendPort > ushort.MaxValue))
 			{
 				throw new UDPBroadcastException("Invalid argument for port no to send broadcast." + Environment.NewLine +
 												"Valid argument range is " + (0).ToString() + "-" + (ushort.MaxValue).ToString());
